@@ -1051,6 +1051,7 @@ namespace ScanLibrary
                                         sBasePatchName = GenBaseFileName(filename, strExtension, schFilesToProcess, false);
                                         intPatchType = 1;
                                         lngCatID = 0;
+                                        strBasePatchName = sBasePatchName;
                                         return true;
                                     }
                                     ph = 8;
@@ -2483,7 +2484,7 @@ namespace ScanLibrary
 
         /// <summary>
         /// Same layout as StoreNameCreate, but with zero CRC and size fields and link "N", because
-        /// a patch target has no size yet. The name must contain ':', or Substring throws.
+        /// a patch target has no size yet. A name without ':' takes its drive code from its first character.
         /// </summary>
         public string DummyStoreNameCreate(string strOrigName, string sExt, long lCount, int BackupType, int ResultCode, string PluginType, int LinkType, long lngSize)
         {
@@ -2538,7 +2539,7 @@ namespace ScanLibrary
             /// Get the drive letter and conver it to its ascii 10 char
             /// ex, c would 67
             int pos = strOrigName.IndexOf(":");
-            strPath = strOrigName.Substring(0, pos);
+            strPath = strOrigName.Substring(0, Math.Max(pos, 1));
             strPath = strPath.ToUpper();
             strDriveLetterCode = Convert.ToString(Strings.Asc(strPath));
             string strbackuptype = BackupTypeDescription(BackupType);
@@ -2661,7 +2662,7 @@ namespace ScanLibrary
             /// Get the drive letter and conver it to its ascii 10 char
             /// ex, c would 67
             int pos = strOrigName.IndexOf(":");
-            strPath = strOrigName.Substring(0, pos);
+            strPath = strOrigName.Substring(0, Math.Max(pos, 1));
             strPath = strPath.ToUpper();
             strDriveLetterCode = Convert.ToString(Strings.Asc(strPath));
             string strbackuptype = BackupTypeDescription(BackupType);
@@ -2867,12 +2868,12 @@ namespace ScanLibrary
             }            
             if (m_bSizeFilter)
             {
-                tempfilters.SetValue(new SizeFilter(m_MinFileSize, m_MaxFileSize), num);
+                tempfilters.SetValue(new NotFilter(new SizeFilter(m_MinFileSize, m_MaxFileSize)), num);
                 num++;
             }
             if (m_bDateFilter)
             {
-                tempfilters.SetValue(new DateTimeFilter(m_MinDate, m_MaxDate, DateTimeFilter.ApplicableDateTime.LastWriteDateTime | DateTimeFilter.ApplicableDateTime.LastAccessDateTime | DateTimeFilter.ApplicableDateTime.CreationDateTime, FilterScope.Files), num);
+                tempfilters.SetValue(new NotFilter(new DateTimeFilter(m_MinDate, m_MaxDate, DateTimeFilter.ApplicableDateTime.LastWriteDateTime | DateTimeFilter.ApplicableDateTime.LastAccessDateTime | DateTimeFilter.ApplicableDateTime.CreationDateTime, FilterScope.Files)), num);
                 num++;
             }
 
