@@ -60,7 +60,7 @@ namespace ScanLibrary.Tests
             engine.FileSelection = 2;
             engine.SetFastPickDate = new DateTime(2021, 1, 1);
             engine.AddToIncludeList(Data);
-            Assert.Equal(new[] { recent }, Choose(engine));
+            Assert.Equal(new[] { recent }, Choose(engine).Chosen);
         }
 
         [Fact]
@@ -114,6 +114,13 @@ namespace ScanLibrary.Tests
             object[] rebuilt = Query("SELECT ID, PatchType FROM [Catalog] ORDER BY ID DESC").First();
             Assert.Equal(1L, rebuilt[1]);
             Assert.Equal(new[] { rebuilt[0], 0L }, Query("SELECT CatalogID, PatchCount FROM Patch").Single());
+
+            // An empty base, left by a failed backup, is replaced by a new base of its own name.
+            Directory.CreateDirectory(Path.GetDirectoryName(basePath));
+            File.WriteAllText(basePath, "");
+            File.SetLastWriteTime(file, DateTime.Now.AddMinutes(3));
+            bitBackup();
+            Assert.Equal(patch[0], Query("SELECT BasePatchName FROM Patch").Single()[0]);
         }
 
         [Fact]

@@ -42,13 +42,13 @@ namespace ScanLibrary.Tests
         }
 
         /// <summary>Scans with nothing compressed, for the selection rules alone.</summary>
-        protected List<string> Choose(ScanEngine engine)
+        protected Run Choose(ScanEngine engine)
         {
             engine.QueueLimit = 0;
             Run run = new Run(engine);
             engine.ProcessSelections();
             run.Chosen.Sort();
-            return run.Chosen;
+            return run;
         }
 
         protected List<object[]> Query(string sql, params object[] values)
