@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
@@ -15,10 +16,16 @@ namespace ScanLibrary.Tests
         {
             string a = MakeFile("a.txt", "alpha"), b = MakeFile(Path.Combine("sub", "b.txt"), "beta beta");
             ScanEngine engine = Engine();
+            List<string> scanned = new List<string>(), unreadable = new List<string>();
+            engine.FScan += (name, folder) => scanned.Add(folder);
+            engine.FException += (name, item, modified, accessed, created, message) => unreadable.Add(item);
             engine.AddToIncludeList(Data);
+            engine.AddToIncludeList(Path.Combine(Data, "missing"));
             Run run = Backup(engine);
 
             Assert.Equal(new[] { a, b }, run.Chosen.OrderBy(f => f));
+            Assert.Equal(new[] { Data, Path.Combine(Data, "sub"), Path.Combine(Data, "missing") }, scanned);
+            Assert.Equal(new[] { Path.Combine(Data, "missing") }, unreadable);
             Assert.Equal(2, run.Prepared.Count);
             foreach (object[] row in Query("SELECT FileName, StoreName, PrepSize FROM [Catalog]"))
             {

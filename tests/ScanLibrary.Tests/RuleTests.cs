@@ -121,6 +121,7 @@ namespace ScanLibrary.Tests
             ScanEngine engine = Including(Data);
             engine.FInfo += (name, source, modified, accessed, created, size) => engine.Canceled = true;
             Assert.Single(Choose(engine).Chosen);
+            Thread.Sleep(600); // a timer tick of the canceled engine stops the static timer
         }
 
         [Fact]

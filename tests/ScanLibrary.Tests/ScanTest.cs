@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Mono.Data.Sqlite;
 using ScanExample;
 using ScanLibrary;
@@ -38,6 +39,9 @@ namespace ScanLibrary.Tests
         {
             Run run = new Run(engine);
             Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            // The compression timer is static: let the last EncFinished stop it before another
+            // engine starts its own.
+            Thread.Sleep(200);
             return run;
         }
 
