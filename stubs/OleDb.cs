@@ -141,7 +141,7 @@ namespace System.Data.OleDb
             return names.FindIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        public object GetValue(int ordinal)
+        private object GetValue(int ordinal)
         {
             return rows[current][ordinal];
         }

@@ -28,7 +28,7 @@ namespace Xceed.FileSystem
 
         public string Name { get { return info.Name; } }
         public string HostedFullName { get; private set; }
-        public FileAttributes Attributes { get { return info.Attributes; } }
+        internal FileAttributes Attributes { get { return info.Attributes; } }
         public DateTime LastWriteDateTime { get { return info.LastWriteTime; } }
         public DateTime LastAccessDateTime { get { return info.LastAccessTime; } }
         public DateTime CreationDateTime { get { return info.CreationTime; } }
@@ -120,9 +120,9 @@ namespace Xceed.FileSystem
             Scope = scope;
         }
 
-        public FilterScope Scope { get; private set; }
+        internal FilterScope Scope { get; private set; }
 
-        public abstract bool IsMatch(FileSystemItem item);
+        internal abstract bool IsMatch(FileSystemItem item);
 
         public static Filter[] GetFiltersFromParams(Filter[] filters)
         {
@@ -154,7 +154,7 @@ namespace Xceed.FileSystem
             this.masks = new Regex("^(?:" + pattern + ")$", RegexOptions.IgnoreCase);
         }
 
-        public override bool IsMatch(FileSystemItem item)
+        internal override bool IsMatch(FileSystemItem item)
         {
             return masks.IsMatch(item.Name);
         }
@@ -169,7 +169,7 @@ namespace Xceed.FileSystem
             this.attributes = attributes;
         }
 
-        public override bool IsMatch(FileSystemItem item)
+        internal override bool IsMatch(FileSystemItem item)
         {
             return (item.Attributes & attributes) != 0;
         }
@@ -185,7 +185,7 @@ namespace Xceed.FileSystem
             this.max = max;
         }
 
-        public override bool IsMatch(FileSystemItem item)
+        internal override bool IsMatch(FileSystemItem item)
         {
             AbstractFile file = item as AbstractFile;
             return file != null && file.Size >= min && file.Size <= max;
@@ -207,7 +207,7 @@ namespace Xceed.FileSystem
             this.dates = dates;
         }
 
-        public override bool IsMatch(FileSystemItem item)
+        internal override bool IsMatch(FileSystemItem item)
         {
             return (dates.HasFlag(ApplicableDateTime.LastWriteDateTime) && InRange(item.LastWriteDateTime))
                 || (dates.HasFlag(ApplicableDateTime.LastAccessDateTime) && InRange(item.LastAccessDateTime))
@@ -229,7 +229,7 @@ namespace Xceed.FileSystem
             this.filter = filter;
         }
 
-        public override bool IsMatch(FileSystemItem item)
+        internal override bool IsMatch(FileSystemItem item)
         {
             return !filter.IsMatch(item);
         }
