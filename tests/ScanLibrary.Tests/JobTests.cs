@@ -15,11 +15,10 @@ namespace ScanLibrary.Tests
         public void FullBackupCataloguesCompressesAndEncryptsEachFile()
         {
             string a = MakeFile("a.txt", "alpha"), b = MakeFile(Path.Combine("sub", "b.txt"), "beta beta");
-            ScanEngine engine = Engine();
+            ScanEngine engine = Including(Data);
             List<string> scanned = new List<string>(), unreadable = new List<string>();
             engine.FScan += (name, folder) => scanned.Add(folder);
             engine.FException += (name, item, modified, accessed, created, message) => unreadable.Add(item);
-            engine.AddToIncludeList(Data);
             engine.AddToIncludeList(Path.Combine(Data, "missing"));
             Run run = Backup(engine);
 
@@ -45,15 +44,13 @@ namespace ScanLibrary.Tests
         {
             MakeFile("same.txt", "same");
             string changed = MakeFile("changed.txt", "old");
-            ScanEngine engine = Engine();
-            engine.AddToIncludeList(Data);
+            ScanEngine engine = Including(Data);
             Backup(engine);
 
             File.WriteAllText(changed, "new");
             File.SetLastWriteTime(changed, DateTime.Now.AddMinutes(1));
-            engine = Engine();
+            engine = Including(Data);
             engine.schType = 1;
-            engine.AddToIncludeList(Data);
             Assert.Equal(new[] { changed }, Backup(engine).Chosen);
         }
 
@@ -62,11 +59,10 @@ namespace ScanLibrary.Tests
         {
             string old = MakeFile("old.txt", "old"), recent = MakeFile("new.txt", "new");
             File.SetLastWriteTimeUtc(old, new DateTime(2020, 1, 1));
-            ScanEngine engine = Engine();
+            ScanEngine engine = Including(Data);
             engine.schType = 2;
             engine.FileSelection = 2;
             engine.SetFastPickDate = new DateTime(2021, 1, 1);
-            engine.AddToIncludeList(Data);
             Assert.Equal(new[] { recent }, Choose(engine).Chosen);
         }
 
@@ -74,8 +70,7 @@ namespace ScanLibrary.Tests
         public void LockedFileIsReportedAs527AndTheRunFinishes()
         {
             string locked = MakeFile("locked.txt", "locked"), free = MakeFile("free.txt", "free");
-            ScanEngine engine = Engine();
-            engine.AddToIncludeList(Data);
+            ScanEngine engine = Including(Data);
             using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
                 Run run = Backup(engine);
@@ -90,10 +85,9 @@ namespace ScanLibrary.Tests
             string file = MakeFile("db.dat", "version 1");
             Func<ScanEngine> bitBackup = () =>
             {
-                ScanEngine e = Engine();
+                ScanEngine e = Including(Data);
                 e.schType = 4;
                 e.NumOfPatches = 1;
-                e.AddToIncludeList(Data);
                 Backup(e);
                 return e;
             };

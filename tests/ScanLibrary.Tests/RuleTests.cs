@@ -10,16 +10,6 @@ namespace ScanLibrary.Tests
     /// <summary>The selection rules that a scan applies before a file is catalogued.</summary>
     public class SelectionRuleTests : ScanTest
     {
-        private ScanEngine Including(params string[] folders)
-        {
-            ScanEngine engine = Engine();
-            foreach (string folder in folders)
-            {
-                engine.AddToIncludeList(folder);
-            }
-            return engine;
-        }
-
         [Fact]
         public void GlobalFilterFormsExcludeTheirFiles()
         {

@@ -34,6 +34,16 @@ namespace ScanLibrary.Tests
             return Program.NewEngine(Work);
         }
 
+        protected ScanEngine Including(params string[] folders)
+        {
+            ScanEngine engine = Engine();
+            foreach (string folder in folders)
+            {
+                engine.AddToIncludeList(folder);
+            }
+            return engine;
+        }
+
         /// <summary>Scans and waits until every chosen file is prepared or failed.</summary>
         protected Run Backup(ScanEngine engine)
         {
