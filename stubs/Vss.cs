@@ -1,6 +1,7 @@
 // Stand-ins for VssLibrary.Session and RemoteExchClient.VssClient, which wrap the Windows volume
-// snapshot service that this machine lacks: each listed file is copied from the live file, on a
-// background thread, into the destination folder as <its position from 1><its file name>.
+// snapshot service that this machine lacks: each listed file is copied from the live file, read
+// past any share lock as a snapshot would, on a background thread, into the destination folder as
+// <its position from 1><its file name>.
 using System;
 using System.IO;
 using System.Threading;
@@ -39,7 +40,11 @@ namespace VssLibrary
                     {
                         if (files[i] != null)
                         {
-                            File.Copy(files[i], destFolder + (i + 1) + Path.GetFileName(files[i]), true);
+                            using (Stream source = new Mono.Unix.UnixFileInfo(files[i]).OpenRead())
+                            using (Stream copy = File.Create(destFolder + (i + 1) + Path.GetFileName(files[i])))
+                            {
+                                source.CopyTo(copy);
+                            }
                         }
                     }
                     catch (Exception excp)
