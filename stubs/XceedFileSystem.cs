@@ -76,7 +76,7 @@ namespace Xceed.FileSystem
             }
             foreach (string path in files)
             {
-                DiskFile file = new DiskFile(Path.Combine(folder.HostedFullName, Path.GetFileName(path)));
+                DiskFile file = new DiskFile(path);
                 try
                 {
                     if (Accepted(file, FilterScope.Files, filters))
@@ -92,7 +92,7 @@ namespace Xceed.FileSystem
             }
             foreach (string path in folders)
             {
-                DiskFolder sub = new DiskFolder(Path.Combine(folder.HostedFullName, Path.GetFileName(path)));
+                DiskFolder sub = new DiskFolder(path);
                 if (Accepted(sub, FilterScope.CurrentFolder, filters))
                 {
                     Scan(sub, events, recurse, filters, found);
