@@ -65,7 +65,6 @@ namespace ScanLibrary
 
         private static System.Timers.Timer compTimer;
 
-        private xzip czip;
         private string TempPath;
         private string BitBackupRefPath;
         private string VssTempFolder;
@@ -1673,7 +1672,7 @@ namespace ScanLibrary
         {
             try
             {
-                czip = new xzip();
+                xzip czip = new xzip();
                 czip.zipprogressevent += new xzip.ZipProgess(ZipProgressEvent);
                 czip.zipfileexception += new xzip.ZipFileException(ZipFileException);
                 czip.zipfinished += new xzip.ZipComplete(ZipFinished);
