@@ -2333,7 +2333,8 @@ namespace ScanLibrary
         /// <summary>
         /// Counts the file as selected, builds its store name and writes a catalog row. Only
         /// non-patch files are also put on the compression queue; patch files are catalogued
-        /// without being queued. An error returns false and the counters stay raised.
+        /// without being queued. An error returns false and the selected counts stay raised; a
+        /// non-patch file that the catalog refuses is counted and reported as not prepared.
         /// </summary>
         public bool AppendCatalog(string filename, string fullname, DateTime lastwrite, DateTime lastaccess, DateTime created, long size)
         {
@@ -2402,6 +2403,11 @@ namespace ScanLibrary
                     if (!result)
                     {
                         clsLog.WriteLog("(AppendCatalog error)" + dbMod.LastError, 0, 1);
+                        // The file is not queued: its count is given back, so that FileCount stays
+                        // the queue position plus one, and it is counted as not prepared.
+                        lngschFilesToProcess--;
+                        mcPrepSet.IncrementFilesNotPrepared();
+                        onCompressException(fullname, strStorename, lastwrite.ToString(), dbMod.LastError);
                     }
                     else
                     {
@@ -2419,7 +2425,7 @@ namespace ScanLibrary
                     }
 
 
-                    return true;
+                    return result;
                 }
 
             }

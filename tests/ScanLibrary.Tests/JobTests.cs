@@ -40,6 +40,19 @@ namespace ScanLibrary.Tests
         }
 
         [Fact]
+        public void FileThatTheCatalogRefusesFailsAndTheNextIsPrepared()
+        {
+            string refused = MakeFile("refused.txt", "refused"), next = MakeFile("next.txt", "next");
+            ScanEngine engine = Engine();
+            Query("CREATE TRIGGER refuse BEFORE INSERT ON [Catalog] WHEN NEW.FileName LIKE '%refused.txt' BEGIN SELECT RAISE(ABORT, 'refused'); END");
+            engine.AddToIncludeFilesList(refused);
+            engine.AddToIncludeFilesList(next);
+            Run run = Backup(engine);
+            Assert.Single(run.Failed);
+            Assert.Equal(next, Query("SELECT FileName FROM [Catalog] WHERE StoreName = ?", Assert.Single(run.Prepared)).Single()[0]);
+        }
+
+        [Fact]
         public void IncrementalByCatalogTakesOnlyTheChangedFile()
         {
             MakeFile("same.txt", "same");
