@@ -1170,7 +1170,7 @@ namespace ScanLibrary
             string strExtName = FileExtensionOnly(filename);
             switch (strExtName)
             {
-                case "rbss":
+                case "rbsss":
                     strPlugName = "System State";
                     break;
                 case "rbad":

@@ -145,11 +145,14 @@ namespace ScanLibrary.Tests
             Directory.CreateDirectory(temp);
             File.WriteAllText(Path.Combine(temp, "mail.rbexag"), "mailbox");
             File.WriteAllText(Path.Combine(temp, "db.rbsql"), "database");
+            File.WriteAllText(Path.Combine(temp, "state.rbsss"), "state");
             engine.AddPluginItem(1, "mail", "Incremental", "Incr1", "Exchange Server", "rbexag", "", "Incremental", "", "stamp", "mail.rbexag", "");
+            engine.AddPluginItem(1, "state", "Incremental", "Incr1", "System State", "rbsss", "", "Incremental", "", "stamp", "state.rbsss", "");
             engine.AddToIncludeList(temp);
             Run run = Backup(engine);
             Assert.Contains(run.Prepared, s => s.StartsWith("mail.rbe") && s.EndsWith("XD001.rbx"));
             Assert.Contains(run.Prepared, s => s.StartsWith("db.rbsql") && s.EndsWith("QF001.rbx"));
+            Assert.Contains(run.Prepared, s => s.StartsWith("state.rb") && s.EndsWith("SD001.rbx"));
         }
 
         [Fact]
