@@ -558,6 +558,7 @@ namespace ScanLibrary
                 if (bCanceled)
                 {
                     CloseDB();
+                    oleDB.Close();
                     return;
                 }
                 // The exclude list for this folder is a '|'-joined set of leaf names with a
@@ -583,6 +584,7 @@ namespace ScanLibrary
                         {
                             compTimer.Enabled = false;
                             CloseDB();
+                            oleDB.Close();
                             return;
                         }
                         ph = 5;
@@ -1088,6 +1090,7 @@ namespace ScanLibrary
                                             PatchType = 1;
                                             clsLog.WriteLog("Number of Patches has reached Threshold Number specified. File: " + filename, 0, 1);
                                             strBasePatchName = sBasePatchName;
+                                            cntRdr.Close();
                                             return true;
                                         }
                                     }
@@ -1099,6 +1102,7 @@ namespace ScanLibrary
                                         lngCatID = 0;
                                         strFullPFolder = "Full";
                                         strBasePatchName = sBasePatchName;
+                                        cntRdr.Close();
                                         return true;
                                     }
                                 }
@@ -1116,12 +1120,14 @@ namespace ScanLibrary
                             {
                                 bExclude = true;
                                 clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, 1);
+                                currReader.Close();
                                 return bInclude;
                             }
                         }
                         else
                         {
                             ph = 13;
+                            currReader.Close();
                             // This overwrites the filename parameter, so the exception log below
                             // reports the generated base name instead of the source path.
                             filename = GenBaseFileName(filename, strExtension, schFilesToProcess, false);
