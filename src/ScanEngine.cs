@@ -1732,8 +1732,11 @@ namespace ScanLibrary
                     clsLog.WriteLog("Retrying compression of Open File: " + CompItem.OriginalName,2,1);
                     CompItem.InProgress = false;
                     mcPrepSet.DecrementFilesLoaded();
-                    if (currThreadCount > 0)
-                        currThreadCount--;
+                    lock (lockthis)
+                    {
+                        if (currThreadCount > 0)
+                            currThreadCount--;
+                    }
                 }
                 else
                 {
@@ -1783,8 +1786,11 @@ namespace ScanLibrary
                                 clsLog.WriteLog("(503) File cannot be accessed. Filename: " + fname, 0, 1);
                                 mcPrepSet.IncrementFilesNotPrepared();
                                 onCompressException(fname, compname, moddate.ToString(), "(503) File cannot be accessed. Filename: " + fname);
-                                if (currThreadCount > 0)
-                                    currThreadCount--;
+                                lock (lockthis)
+                                {
+                                    if (currThreadCount > 0)
+                                        currThreadCount--;
+                                }
                                 return;
                             }
                             if (File.Exists(AppendBS(VssTempFolder) + currItem.CompressedName))
@@ -1831,8 +1837,11 @@ namespace ScanLibrary
                     clsLog.WriteLog("Exception during compression. Filename: " + fname + " ExcpMessage: " + ExcepMessage, 0, 1);
                     onCompressException(fname, compname, moddate.ToString(), ExcepMessage);
                 }
-                if (currThreadCount > 0)
-                    currThreadCount--;
+                lock (lockthis)
+                {
+                    if (currThreadCount > 0)
+                        currThreadCount--;
+                }
 
             }
             catch (Exception e)
@@ -1937,17 +1946,20 @@ namespace ScanLibrary
                 if (!bProcessing && (mcPrepSet.FilesNotPrepared + mcPrepSet.FilesPrepared >= mlngFilesSelected))
                 {
                     clsLog.WriteLog("All files prepared.", 0, 1);
+                    compTimer.Enabled = false;
                     if (bDBOpen)
                     {
                         CloseDB();
-                        compTimer.Enabled = false;
                     }
 
 
 
                 }
-                if (currThreadCount > 0)
-                    currThreadCount--;
+                lock (lockthis)
+                {
+                    if (currThreadCount > 0)
+                        currThreadCount--;
+                }
             }
             catch (System.Exception excp)
             {
