@@ -2555,7 +2555,7 @@ namespace ScanLibrary
             strSubFolderLinked = sExt;
             DateTime ldate = System.DateTime.Now;
             //// Get the datestring and file count string
-            strDate = Strings.Format(ldate, "yyyyMMdd") + Strings.Format(ldate, "hhmm");
+            strDate = Strings.Format(ldate, "yyyyMMdd") + Strings.Format(ldate, "HHmm");
             strFileCount = lCount.ToString("0000000");
             // Pad the strings
             strFileSize = "000000000000";
@@ -2622,7 +2622,7 @@ namespace ScanLibrary
         /// Builds the stored copy's name as: name prefix_, date and hour-minute, ".", CRC, 12-digit
         /// size, 7-digit count, drive code, type, plugin, link, the last 3 extension characters,
         /// then ".rbx". For example, "C:\My File.txt", 4 chars, 1234 bytes, count 5, Full, no
-        /// plugin, link 0 gives "My_F_&lt;date&gt;&lt;hhmm&gt;.&lt;crc&gt;0000000012340000005" +
+        /// plugin, link 0 gives "My_F_&lt;date&gt;&lt;HHmm&gt;.&lt;crc&gt;0000000012340000005" +
         /// "67FNN" + ext + ".rbx".
         /// </summary>
         public string StoreNameCreate(string strOrigName, string sExt, long lCount, int BackupType, int ResultCode, string PluginType, int LinkType, long lngSize)
@@ -2678,7 +2678,7 @@ namespace ScanLibrary
             strSubFolderLinked = sExt;
             DateTime ldate = System.DateTime.Now;
             //// Get the datestring and file count string
-            strDate = Strings.Format(ldate, "yyyyMMdd") + Strings.Format(ldate, "hhmm");
+            strDate = Strings.Format(ldate, "yyyyMMdd") + Strings.Format(ldate, "HHmm");
             strFileCount = lCount.ToString("0000000");
             // Pad the strings
             strFileSize = lngSize.ToString("000000000000");
