@@ -83,11 +83,9 @@ namespace ScanLibrary
             {
                 return bVssBackupStarted;
             }
-            // Any assignment, including false, sets the flag to true, so it cannot be cleared
-            // through this property.
             set
             {
-                bVssBackupStarted = true;
+                bVssBackupStarted = value;
             }
         }
 
