@@ -531,7 +531,7 @@ namespace ScanLibrary
             string current_exclusionlist = string.Empty;
             arrCompItems = new ArrayList();
  
-            clsLog.WriteLog("Prep Threads: " + numThreads, 2, 1);
+            clsLog.WriteLog("Prep Threads: " + numThreads, 2, BACKUP_LOG);
             // The 500 ms timer drives compression in the background while the scan is still
             // running. Each tick can start at most one compression thread (see BCCompress).
             compTimer = new System.Timers.Timer(500);
@@ -576,7 +576,7 @@ namespace ScanLibrary
                     // Scan progress and per-item errors are reported through fileEvents, not
                     // thrown.
                     absFiles = currFolder.GetFiles(fileEvents, currFolder, m_bIncludeSubFolder, filters);
-                    clsLog.WriteLog("Count : " + absFiles.Length, 0, 0);
+                    clsLog.WriteLog("Count : " + absFiles.Length, 0, SESSION_LOG);
                     ph = 4;
                     foreach (AbstractFile currItem in absFiles)
                     {
@@ -604,7 +604,7 @@ namespace ScanLibrary
                             }
                             catch (System.FormatException fex)
                             {
-                                clsLog.WriteLog("(ProcessSelections) Phase:" + ph + fex.Message, 0, 0);
+                                clsLog.WriteLog("(ProcessSelections) Phase:" + ph + fex.Message, 0, SESSION_LOG);
                             }
                         }
 
@@ -625,7 +625,7 @@ namespace ScanLibrary
                 }
                 catch (System.Exception ec)
                 {
-                    clsLog.WriteLog("(ProcessSelections) Phase:" + ph + ec.Message, 0, 0);
+                    clsLog.WriteLog("(ProcessSelections) Phase:" + ph + ec.Message, 0, SESSION_LOG);
                 }
             }
 
@@ -663,7 +663,7 @@ namespace ScanLibrary
                         }
                         catch (System.FormatException fex)
                         {
-                            clsLog.WriteLog("(ProcessSelections) Phase:" + ph + fex.Message, 0, 0);
+                            clsLog.WriteLog("(ProcessSelections) Phase:" + ph + fex.Message, 0, SESSION_LOG);
                         }
                     }
 
@@ -685,7 +685,7 @@ namespace ScanLibrary
             }
             catch (System.Exception ec)
             {
-                clsLog.WriteLog("(ProcessSelections) Phase:" + ph + ec.Message, 0, 0);
+                clsLog.WriteLog("(ProcessSelections) Phase:" + ph + ec.Message, 0, SESSION_LOG);
             }
             finally
             {
@@ -717,7 +717,7 @@ namespace ScanLibrary
 
                 if (FilterResult.Exclude == res)
                 {
-                    clsLog.WriteLog("File Excluded due to filters. Filename: " + filename, 2, 1);
+                    clsLog.WriteLog("File Excluded due to filters. Filename: " + filename, 2, BACKUP_LOG);
                     bRes = false;
                 }
                 else
@@ -728,7 +728,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("Exception in isFileApplicable(), Err: " + excp.Message, 0, 0);
+                clsLog.WriteLog("Exception in isFileApplicable(), Err: " + excp.Message, 0, SESSION_LOG);
                 return false;
             }
         }
@@ -850,7 +850,7 @@ namespace ScanLibrary
             }
             catch(Exception excp)
             {
-                clsLog.WriteLog("Exception in isFileLocal(), Err: " + excp.Message, 0, 0);
+                clsLog.WriteLog("Exception in isFileLocal(), Err: " + excp.Message, 0, SESSION_LOG);
                 return false;
             }
         }
@@ -912,7 +912,7 @@ namespace ScanLibrary
                 {
                     bExclude = true;
                     strExcludeReason = "Excluded By Global Filter";
-                    clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, 1);
+                    clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, BACKUP_LOG);
                     return false;
                 }
 
@@ -976,7 +976,7 @@ namespace ScanLibrary
                             // reason, so the file is skipped rather than failing the scan.
                             if (dbMod.SkipReason == "ERROR")
                             {
-                                clsLog.WriteLog("Exception encountered in IsFileModified() for file " + filename + ". Error: " + dbMod.LastError, 1, 1);
+                                clsLog.WriteLog("Exception encountered in IsFileModified() for file " + filename + ". Error: " + dbMod.LastError, 1, BACKUP_LOG);
                             }
                             else
                             {
@@ -997,7 +997,7 @@ namespace ScanLibrary
                         if (!bInclude)
                         {
                             bExclude = true;
-                            clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, 1);
+                            clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, BACKUP_LOG);
                             return bInclude;
                         }
                         return bInclude;
@@ -1088,7 +1088,7 @@ namespace ScanLibrary
                                             }
                                             sBasePatchName = GenBaseFileName(filename, strExtension, schFilesToProcess, false);
                                             PatchType = 1;
-                                            clsLog.WriteLog("Number of Patches has reached Threshold Number specified. File: " + filename, 0, 1);
+                                            clsLog.WriteLog("Number of Patches has reached Threshold Number specified. File: " + filename, 0, BACKUP_LOG);
                                             strBasePatchName = sBasePatchName;
                                             cntRdr.Close();
                                             return true;
@@ -1119,7 +1119,7 @@ namespace ScanLibrary
                             else
                             {
                                 bExclude = true;
-                                clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, 1);
+                                clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strExcludeReason, 2, BACKUP_LOG);
                                 currReader.Close();
                                 return bInclude;
                             }
@@ -1141,7 +1141,7 @@ namespace ScanLibrary
             }
             catch (Exception excp)
             {
-                clsLog.WriteLog("Exception encountered in FileSelectionMet(), Message: " + excp.Message + " (Phase: " + ph + ") File:" + filename, 0, 1);
+                clsLog.WriteLog("Exception encountered in FileSelectionMet(), Message: " + excp.Message + " (Phase: " + ph + ") File:" + filename, 0, BACKUP_LOG);
                 return false;
             }
         }
@@ -1399,7 +1399,7 @@ namespace ScanLibrary
             }
             catch (System.Exception fex)
             {
-                clsLog.WriteLog("(CheckGlobalFilters() - excepion: " + fex.Message, 0, 1);
+                clsLog.WriteLog("(CheckGlobalFilters() - excepion: " + fex.Message, 0, BACKUP_LOG);
                 return false;
             }
             return bRes;
@@ -1550,9 +1550,9 @@ namespace ScanLibrary
 
                         if (mlngBatchFilesTransfered < mlngQueueLimit && mcPrepSet.LoadedCount <= mlngFilesSelected)
                         {
-                            clsLog.WriteLog("[DEBUG] mlngBatchFilesTransfered = " + mlngBatchFilesTransfered, 3, 1);
-                            clsLog.WriteLog("[DEBUG] mlngQueueLimit = " + mlngQueueLimit, 3, 1);
-                            clsLog.WriteLog("[DEBUG] mcPrepSet.BatchFilesProcessed = " + mcPrepSet.BatchFilesProcessed, 3, 1);
+                            clsLog.WriteLog("[DEBUG] mlngBatchFilesTransfered = " + mlngBatchFilesTransfered, 3, BACKUP_LOG);
+                            clsLog.WriteLog("[DEBUG] mlngQueueLimit = " + mlngQueueLimit, 3, BACKUP_LOG);
+                            clsLog.WriteLog("[DEBUG] mcPrepSet.BatchFilesProcessed = " + mcPrepSet.BatchFilesProcessed, 3, BACKUP_LOG);
                             if (mcPrepSet.BatchFilesProcessed < mlngQueueLimit)
                             {
                                 BCCompress();
@@ -1568,7 +1568,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("(BCCompress Timer)" + excp.Message, 0, 1);
+                clsLog.WriteLog("(BCCompress Timer)" + excp.Message, 0, BACKUP_LOG);
             }
         }
 
@@ -1619,7 +1619,7 @@ namespace ScanLibrary
                                         }
                                         catch (System.Exception excp)
                                         {
-                                            clsLog.WriteLog("[DEBUG] Error in vss file deletion, excp: " + excp.Message, 3, 1);
+                                            clsLog.WriteLog("[DEBUG] Error in vss file deletion, excp: " + excp.Message, 3, BACKUP_LOG);
                                         }
                                     }
 
@@ -1627,7 +1627,7 @@ namespace ScanLibrary
                                     {
                                         if (!currItem.VssBackupRequired || currItem.VssBackupFinished)
                                         {
-                                            clsLog.WriteLog("[DEBUG] Loaded count = " + mcPrepSet.LoadedCount + " QueueLimit: " + mlngQueueLimit, 3, 1);
+                                            clsLog.WriteLog("[DEBUG] Loaded count = " + mcPrepSet.LoadedCount + " QueueLimit: " + mlngQueueLimit, 3, BACKUP_LOG);
                                             if (mcPrepSet.LoadedCount >= mlngQueueLimit)
                                             {
                                                 break;
@@ -1669,7 +1669,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("(BCCompress)" + excp.Message, 0, 1);
+                clsLog.WriteLog("(BCCompress)" + excp.Message, 0, BACKUP_LOG);
                 return false;
             }
         }
@@ -1729,7 +1729,7 @@ namespace ScanLibrary
                 // for another try, instead of counting it as failed.
                 if (excp.Message.Contains("Cannot create a file when that file already exists"))
                 {
-                    clsLog.WriteLog("Retrying compression of Open File: " + CompItem.OriginalName,2,1);
+                    clsLog.WriteLog("Retrying compression of Open File: " + CompItem.OriginalName,2,BACKUP_LOG);
                     CompItem.InProgress = false;
                     mcPrepSet.DecrementFilesLoaded();
                     lock (lockthis)
@@ -1740,10 +1740,10 @@ namespace ScanLibrary
                 }
                 else
                 {
-                    clsLog.WriteLog("Exception during compression. " + excp.Message + " File:" + CompItem.OriginalName, 0, 1);
+                    clsLog.WriteLog("Exception during compression. " + excp.Message + " File:" + CompItem.OriginalName, 0, BACKUP_LOG);
                     if (!CompItem.VssBackupRequired && !CompItem.VssBackupFinished)
                     {
-                        clsLog.WriteLog("[DEBUG] Not an open file, so increment files not prepared.", 3, 1);
+                        clsLog.WriteLog("[DEBUG] Not an open file, so increment files not prepared.", 3, BACKUP_LOG);
                         mcPrepSet.IncrementFilesNotPrepared();
                         onCompressException(CompItem.OriginalName, CompItem.CompressedName, CompItem.ModDate.ToString(), excp.Message);
                     }
@@ -1783,7 +1783,7 @@ namespace ScanLibrary
                             // up on. Retrying would loop forever.
                             if (File.Exists(currItem.VssBackupFile) && currItem.VssBackupFinished)
                             {
-                                clsLog.WriteLog("(503) File cannot be accessed. Filename: " + fname, 0, 1);
+                                clsLog.WriteLog("(503) File cannot be accessed. Filename: " + fname, 0, BACKUP_LOG);
                                 mcPrepSet.IncrementFilesNotPrepared();
                                 onCompressException(fname, compname, moddate.ToString(), "(503) File cannot be accessed. Filename: " + fname);
                                 lock (lockthis)
@@ -1820,21 +1820,21 @@ namespace ScanLibrary
                         // Example: VSS index 7 and "report.doc" give "<vss folder>\7report.doc".
                         currItem.VssBackupFile = AppendBS(VssTempFolder) + mcPrepSet.VSSFileIndex + FileNameOnly(currItem.OriginalName);
                         currItem.VssBackupFileIndex = mcPrepSet.VSSFileIndex;
-                        clsLog.WriteLog("[Open File] File aded for VSS backup. Filename: " + currItem.OriginalName,1,1);
+                        clsLog.WriteLog("[Open File] File aded for VSS backup. Filename: " + currItem.OriginalName,1,BACKUP_LOG);
                         mcPrepSet.AddFileToVSSCollection(currItem);
 
                     }
                     else
                     {
                         mcPrepSet.IncrementFilesNotPrepared();
-                        clsLog.WriteLog("(527) File in locked status and cannot be backed up. Filename: " + fname + " Reason: File not on local drive(s).", 0, 1);
+                        clsLog.WriteLog("(527) File in locked status and cannot be backed up. Filename: " + fname + " Reason: File not on local drive(s).", 0, BACKUP_LOG);
                         onCompressException(fname, compname, moddate.ToString(), "(527) File in locked status and cannot be backed up. Filename: " + fname + " Reason: File not on local drive(s).");
                     }
                 }
                 else
                 {
                     mcPrepSet.IncrementFilesNotPrepared();
-                    clsLog.WriteLog("Exception during compression. Filename: " + fname + " ExcpMessage: " + ExcepMessage, 0, 1);
+                    clsLog.WriteLog("Exception during compression. Filename: " + fname + " ExcpMessage: " + ExcepMessage, 0, BACKUP_LOG);
                     onCompressException(fname, compname, moddate.ToString(), ExcepMessage);
                 }
                 lock (lockthis)
@@ -1846,7 +1846,7 @@ namespace ScanLibrary
             }
             catch (Exception e)
             {
-                clsLog.WriteLog("Exception in ZipFileException. Excp: " + e.Message, 0, 1);
+                clsLog.WriteLog("Exception in ZipFileException. Excp: " + e.Message, 0, BACKUP_LOG);
                 mcPrepSet.IncrementFilesNotPrepared();
                 onCompressException(fname, compname, moddate.ToString(), e.Message);
             }
@@ -1856,7 +1856,7 @@ namespace ScanLibrary
         {
             try
             {
-                clsLog.WriteLog("COMPRESSED: " + fname, 2, 1);
+                clsLog.WriteLog("COMPRESSED: " + fname, 2, BACKUP_LOG);
                 onCompressFinished(fname, Convert.ToString(processedbytes), Convert.ToString(totalbytes));
                 cFile currItem = new cFile();
                 currItem = (cFile)arrCompItems[Convert.ToInt32(fcount) - 1];
@@ -1867,7 +1867,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("Exception in ZipFinished. Excp: " + excp.Message, 0, 1);
+                clsLog.WriteLog("Exception in ZipFinished. Excp: " + excp.Message, 0, BACKUP_LOG);
             }
 
         }
@@ -1908,12 +1908,12 @@ namespace ScanLibrary
                     }
                     ph = 3;
 
-                    clsLog.WriteLog("ENCRYPTED: " + filename, 2, 1);
+                    clsLog.WriteLog("ENCRYPTED: " + filename, 2, BACKUP_LOG);
                     onEncComplete(filename, storename, Convert.ToString(size), Convert.ToString(cbytes), Convert.ToString(moddate), Convert.ToString(bResult));
                     ph = 4;
                     if (!bProcessing && (mcPrepSet.FilesNotPrepared + mcPrepSet.FilesPrepared >= mlngFilesSelected))
                     {
-                        clsLog.WriteLog("All files prepared.", 0, 1);
+                        clsLog.WriteLog("All files prepared.", 0, BACKUP_LOG);
                         compTimer.Enabled = false;
                         if (bDBOpen)
                         {
@@ -1927,7 +1927,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("Exception in EncFinished. Phase: " + ph + " Excp: " + excp.Message, 0, 1);
+                clsLog.WriteLog("Exception in EncFinished. Phase: " + ph + " Excp: " + excp.Message, 0, BACKUP_LOG);
             }
         }
 
@@ -1940,12 +1940,12 @@ namespace ScanLibrary
         {
             try
             {
-                clsLog.WriteLog("Exception during Encryption. Filename: " + filename + " ExcpMessage:" + excpmessage, 0, 1);
+                clsLog.WriteLog("Exception during Encryption. Filename: " + filename + " ExcpMessage:" + excpmessage, 0, BACKUP_LOG);
                 mcPrepSet.IncrementFilesNotPrepared();
                 onEncError(filename, storename, moddate.ToString(), excpmessage);
                 if (!bProcessing && (mcPrepSet.FilesNotPrepared + mcPrepSet.FilesPrepared >= mlngFilesSelected))
                 {
-                    clsLog.WriteLog("All files prepared.", 0, 1);
+                    clsLog.WriteLog("All files prepared.", 0, BACKUP_LOG);
                     compTimer.Enabled = false;
                     if (bDBOpen)
                     {
@@ -1963,7 +1963,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("Exception in EncError. Excp: " + excp.Message, 0, 1);
+                clsLog.WriteLog("Exception in EncError. Excp: " + excp.Message, 0, BACKUP_LOG);
             }
         }
 
@@ -2031,7 +2031,7 @@ namespace ScanLibrary
                                 {
                                     phase = 51;
                                     mcPrepSet.VssOpenFileBackupFinished = true;
-                                    clsLog.WriteLog("VSS Open Files backup failed. Error: " + vssLib64.GetSessionError() + " in BCVssOpenFilesProcess", 0, 1);
+                                    clsLog.WriteLog("VSS Open Files backup failed. Error: " + vssLib64.GetSessionError() + " in BCVssOpenFilesProcess", 0, BACKUP_LOG);
                                     mcPrepSet.UpdateVssOpenFileList(colTempOpenFiles);
                                     foreach (KeyValuePair<string, cFile> currObj in mcPrepSet.mColOpenFiles)
                                     {
@@ -2048,7 +2048,7 @@ namespace ScanLibrary
                                 }
 
                                 phase = 6;
-                                clsLog.WriteLog("[Open File] VSS Snapshot Backup Finished.", 1, 1);
+                                clsLog.WriteLog("[Open File] VSS Snapshot Backup Finished.", 1, BACKUP_LOG);
 
                                 // After the snapshot, compression drops to one thread.
                                 numThreads = 1;
@@ -2095,10 +2095,10 @@ namespace ScanLibrary
                                 cFile currVssFiles = currObj.Value;
 
                                 fileArray[cnt - 1] = currVssFiles.OriginalName;
-                                clsLog.WriteLog("[Open File] File added for VSS Snapshot backup - " + Convert.ToString(cnt) + " - " + currVssFiles.OriginalName, 1, 1);
+                                clsLog.WriteLog("[Open File] File added for VSS Snapshot backup - " + Convert.ToString(cnt) + " - " + currVssFiles.OriginalName, 1, BACKUP_LOG);
                                 cnt++;
                             }
-                            clsLog.WriteLog("[Open File] Starting VSS Snapshot backup.", 1, 1);
+                            clsLog.WriteLog("[Open File] Starting VSS Snapshot backup.", 1, BACKUP_LOG);
 
                             bOpenFilesBackupInProgress = true;
                             vssLib64.PerformVSSVolumeBackup(sVssQueueFolder, "Full", sVssQueueFolder, fileArray, "");
@@ -2109,7 +2109,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("(BCVssOpenFilesProcess64() - exception: " + excp.Message + " in Phase " + Convert.ToString(phase), 0, 1);
+                clsLog.WriteLog("(BCVssOpenFilesProcess64() - exception: " + excp.Message + " in Phase " + Convert.ToString(phase), 0, BACKUP_LOG);
             }
         }
         /// <summary>
@@ -2171,7 +2171,7 @@ namespace ScanLibrary
                                 {
                                     phase = 51;
                                     mcPrepSet.VssOpenFileBackupFinished = true;
-                                    clsLog.WriteLog("VSS Open Files backup failed. Error: " + vssLib.GetSessionError() + " in BCVssOpenFilesProcess", 0, 1);
+                                    clsLog.WriteLog("VSS Open Files backup failed. Error: " + vssLib.GetSessionError() + " in BCVssOpenFilesProcess", 0, BACKUP_LOG);
                                     mcPrepSet.UpdateVssOpenFileList(colTempOpenFiles);
                                     foreach (KeyValuePair<string, cFile> currObj in mcPrepSet.mColOpenFiles)
                                     {
@@ -2186,7 +2186,7 @@ namespace ScanLibrary
                                 }
 
                                 phase = 6;
-                                clsLog.WriteLog("[Open File] VSS Snapshot Backup Finished.", 1, 1);
+                                clsLog.WriteLog("[Open File] VSS Snapshot Backup Finished.", 1, BACKUP_LOG);
 
                                 numThreads = 1;
 
@@ -2230,10 +2230,10 @@ namespace ScanLibrary
                                 cFile currVssFiles = currObj.Value;
 
                                 fileArray[cnt - 1] = currVssFiles.OriginalName;
-                                clsLog.WriteLog("[Open File] File added for VSS Snapshot backup - " + Convert.ToString(cnt) + " - " + currVssFiles.OriginalName, 1, 1);
+                                clsLog.WriteLog("[Open File] File added for VSS Snapshot backup - " + Convert.ToString(cnt) + " - " + currVssFiles.OriginalName, 1, BACKUP_LOG);
                                 cnt++;
                             }
-                            clsLog.WriteLog("[Open File] Starting VSS Snapshot backup.", 1, 1);
+                            clsLog.WriteLog("[Open File] Starting VSS Snapshot backup.", 1, BACKUP_LOG);
 
                             bOpenFilesBackupInProgress = true;
                             vssLib.PerformVSSVolumeBackup(sVssQueueFolder, "Full", sVssQueueFolder, fileArray, "");
@@ -2244,7 +2244,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("(BCVssOpenFilesProcess() - exception: " + excp.Message + " in Phase " + Convert.ToString(phase), 0, 1);
+                clsLog.WriteLog("(BCVssOpenFilesProcess() - exception: " + excp.Message + " in Phase " + Convert.ToString(phase), 0, BACKUP_LOG);
             }
         }
 
@@ -2410,7 +2410,7 @@ namespace ScanLibrary
                     }
                     else
                     {
-                        clsLog.WriteLog("(AppendCatalog error)" + dbMod.LastError, 0, 1);
+                        clsLog.WriteLog("(AppendCatalog error)" + dbMod.LastError, 0, BACKUP_LOG);
                         return false;
                     }
                 }
@@ -2420,7 +2420,7 @@ namespace ScanLibrary
                     bool result = dbMod.AppendCatalog(fullname, strStorename, "", lastwrite, strPluginName, strDepFolder, strBackupStamp, "", 0, 0, 0, "", "Full");
                     if (!result)
                     {
-                        clsLog.WriteLog("(AppendCatalog error)" + dbMod.LastError, 0, 1);
+                        clsLog.WriteLog("(AppendCatalog error)" + dbMod.LastError, 0, BACKUP_LOG);
                         // The file is not queued: its count is given back, so that FileCount stays
                         // the queue position plus one, and it is counted as not prepared.
                         lngschFilesToProcess--;
@@ -2449,7 +2449,7 @@ namespace ScanLibrary
             }
             catch (Exception excp)
             {
-                clsLog.WriteLog("(AppendCatalog)" + excp.Message, 0, 1);
+                clsLog.WriteLog("(AppendCatalog)" + excp.Message, 0, BACKUP_LOG);
                 return false;
             }
         }
@@ -2483,7 +2483,7 @@ namespace ScanLibrary
             }
             catch (Exception excp)
             {
-                clsLog.WriteLog("(GenBaseFileName)" + excp.Message, 0, 1);
+                clsLog.WriteLog("(GenBaseFileName)" + excp.Message, 0, BACKUP_LOG);
                 return "";
             }
         }
@@ -2830,7 +2830,7 @@ namespace ScanLibrary
             }
             catch (Exception excp)
             {
-                clsLog.WriteLog("(CalculateCRC)" + excp.Message, 0, 1);
+                clsLog.WriteLog("(CalculateCRC)" + excp.Message, 0, BACKUP_LOG);
                 return "";
             }
 
@@ -3000,7 +3000,7 @@ namespace ScanLibrary
             }
             catch (Exception fex)
             {
-                clsLog.WriteLog("(GetFilters) " + fex.Message,0,1);
+                clsLog.WriteLog("(GetFilters) " + fex.Message,0,BACKUP_LOG);
                 return null;
             }
         }
@@ -3065,8 +3065,8 @@ namespace ScanLibrary
         {
             if (e.Exception is PathTooLongException)
             {
-                clsLog.WriteLog("Scan Warning: (non-fatal advisory) '" + e.Path.ToString() + "' (328) A file was skipped because its resulting filename on disk would exceed 260 characters.", 0, 0);
-                clsLog.WriteLog("Scan Warning: (non-fatal advisory) '" + e.Path.ToString() + "' (328) A file was skipped because its resulting filename on disk would exceed 260 characters.", 0, 1);
+                clsLog.WriteLog("Scan Warning: (non-fatal advisory) '" + e.Path.ToString() + "' (328) A file was skipped because its resulting filename on disk would exceed 260 characters.", 0, SESSION_LOG);
+                clsLog.WriteLog("Scan Warning: (non-fatal advisory) '" + e.Path.ToString() + "' (328) A file was skipped because its resulting filename on disk would exceed 260 characters.", 0, BACKUP_LOG);
                 e.Action = ItemExceptionAction.Ignore;
             }            
         }
@@ -3342,7 +3342,7 @@ namespace ScanLibrary
             }
             catch (System.Exception excp)
             {
-                clsLog.WriteLog("Error in establishing connection to the database " + excp.Message, 0, 0);
+                clsLog.WriteLog("Error in establishing connection to the database " + excp.Message, 0, SESSION_LOG);
             }
         }
     }
