@@ -83,7 +83,6 @@ namespace ScanLibrary
             int nCount;
             int nNewString;
             char[] sNewString;
-            string sChar;
             char pChar;
             char[] buffer;
             try
@@ -93,8 +92,7 @@ namespace ScanLibrary
                 nCount = Strings.Len(input);
                 nNewString = 0;
                 sNewString = new char[nCount];
-                sChar = "_";
-                pChar = Convert.ToChar(sChar);
+                pChar = '_';
                 buffer = input.ToCharArray();
 
                 // Every branch writes exactly one character, so nNewString never passes nCount and

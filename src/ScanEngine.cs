@@ -712,8 +712,7 @@ namespace ScanLibrary
             try
             {
                 FileSystemItem currfile = new DiskFile(filename);
-                Xceed.FileSystem.FilterResult res = FilterResult.Include;
-                res = Filter.IsItemMatchingOne(currfile, FilterScope.Files, filters);
+                Xceed.FileSystem.FilterResult res = Filter.IsItemMatchingOne(currfile, FilterScope.Files, filters);
 
                 if (FilterResult.Exclude == res)
                 {
@@ -1210,7 +1209,6 @@ namespace ScanLibrary
         /// </summary>
         public string getPluginItemName(string sfilename)
         {
-            string sBaseName;
             string sExt;
             string strRet = "";
 
@@ -1603,8 +1601,7 @@ namespace ScanLibrary
                                         return false;
                                     }
 
-                                    cFile currItem = new cFile();
-                                    currItem = (cFile)arrCompItems[intblkCount];
+                                    cFile currItem = (cFile)arrCompItems[intblkCount];
 
                                     // After a snapshot copy has been compressed, its temporary
                                     // copy is removed. A failure to delete is only logged.
@@ -1766,8 +1763,7 @@ namespace ScanLibrary
         {
             try
             {
-                cFile currItem = new cFile();
-                currItem = (cFile)arrCompItems[Convert.ToInt32(fcount) - 1];
+                cFile currItem = (cFile)arrCompItems[Convert.ToInt32(fcount) - 1];
                 currItem.CompressComplete = true;
 
                 // An unreadable file on a local fixed drive with VSS on is queued for a snapshot
@@ -1858,8 +1854,7 @@ namespace ScanLibrary
             {
                 clsLog.WriteLog("COMPRESSED: " + fname, 2, BACKUP_LOG);
                 onCompressFinished(fname, Convert.ToString(processedbytes), Convert.ToString(totalbytes));
-                cFile currItem = new cFile();
-                currItem = (cFile)arrCompItems[Convert.ToInt32(fcount) - 1];
+                cFile currItem = (cFile)arrCompItems[Convert.ToInt32(fcount) - 1];
                 if (currItem.VssBackupRequired)
                 {
                     currItem.VssBackupFinished = true;
@@ -1886,7 +1881,6 @@ namespace ScanLibrary
                 bool bResult;
                 lock (lockthis)
                 {
-                    currItem = new cFile();
                     currItem = (cFile)arrCompItems[Convert.ToInt32(fcount) - 1];
                     currItem.CompressionCompleted = true;
                     ph = 1;
@@ -1979,7 +1973,7 @@ namespace ScanLibrary
             {
                 string sVssQueueFolder;
                 long lngTotalCnt;
-                Dictionary<string, cFile> colTempOpenFiles = new Dictionary<string, cFile>();
+                Dictionary<string, cFile> colTempOpenFiles;
 
                 phase = 1;
                 colTempOpenFiles = mcPrepSet.VSSOpenFilesList();
@@ -2122,7 +2116,7 @@ namespace ScanLibrary
             {
                 string sVssQueueFolder;
                 long lngTotalCnt;
-                Dictionary<string, cFile> colTempOpenFiles = new Dictionary<string, cFile>();
+                Dictionary<string, cFile> colTempOpenFiles;
 
                 phase = 1;
                 colTempOpenFiles = mcPrepSet.VSSOpenFilesList();
@@ -2552,7 +2546,6 @@ namespace ScanLibrary
             {
                 strFirstLetter = "";
             }
-            strSubFolderLinked = sExt;
             DateTime ldate = System.DateTime.Now;
             //// Get the datestring and file count string
             strDate = Strings.Format(ldate, "yyyyMMdd") + Strings.Format(ldate, "HHmm");
@@ -2675,7 +2668,6 @@ namespace ScanLibrary
             {
                 strFirstLetter = "";
             }
-            strSubFolderLinked = sExt;
             DateTime ldate = System.DateTime.Now;
             //// Get the datestring and file count string
             strDate = Strings.Format(ldate, "yyyyMMdd") + Strings.Format(ldate, "HHmm");

@@ -320,10 +320,7 @@ namespace ScanLibrary
                 {     
                     foreach (KeyValuePair<string, cFile> entry in mColOpenFiles)
                     {
-                        // The new cFile is overwritten by the collection entry on the next line.
-                        cFile cfileitem = new cFile();
-                        
-                        cfileitem = entry.Value;
+                        cFile cfileitem = entry.Value;
                         // Takes only entries not yet prepared whose snapshot copy is required but
                         // not finished.
                         if (cfileitem.PrepFinished == false)
