@@ -2505,46 +2505,46 @@ namespace ScanLibrary
         /// </summary>
         public string DummyStoreNameCreate(string strOrigName, string sExt, long lCount, int BackupType, int ResultCode, string PluginType, int LinkType, long lngSize)
         {
-            string strFirstLetter;
+            string strNamePrefix;
             string strDate;
             string strPath;
             string strFileSize;
             string strFileCount;
             string strDriveLetterCode;
-            string intLen;
+            string strCRC;
             string strBackupType;
             string strPluginType;
             string strSubFolderLinked;
             string strStoreName;
             int intNameLen = intStoreNameChars;
-            intLen = "00000000";
+            strCRC = "00000000";
 
             if (intNameLen > 0)
             {
-                strFirstLetter = FileNameOnly(strOrigName);
-                bool bResult = clsgen.ContainsUnicodeCharacter(strFirstLetter);
+                strNamePrefix = FileNameOnly(strOrigName);
+                bool bResult = clsgen.ContainsUnicodeCharacter(strNamePrefix);
                 if (!bResult)
                 {
-                    if (Strings.Len(strFirstLetter) > intNameLen)
+                    if (Strings.Len(strNamePrefix) > intNameLen)
                     {
-                        strFirstLetter = Strings.Left(strFirstLetter, intNameLen);
+                        strNamePrefix = Strings.Left(strNamePrefix, intNameLen);
                     }
-                    strFirstLetter = Strings.Replace(strFirstLetter, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
+                    strNamePrefix = Strings.Replace(strNamePrefix, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
                 }
                 else
                 {
-                    strFirstLetter = clsgen.ReplacedUnicodeFilename(strFirstLetter);
-                    if (Strings.Len(strFirstLetter) > intNameLen)
+                    strNamePrefix = clsgen.ReplacedUnicodeFilename(strNamePrefix);
+                    if (Strings.Len(strNamePrefix) > intNameLen)
                     {
-                        strFirstLetter = Strings.Left(strFirstLetter, intNameLen);
+                        strNamePrefix = Strings.Left(strNamePrefix, intNameLen);
                     }
-                    strFirstLetter = Strings.Replace(strFirstLetter, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
+                    strNamePrefix = Strings.Replace(strNamePrefix, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
                 }
 
             }
             else
             {
-                strFirstLetter = "";
+                strNamePrefix = "";
             }
             DateTime ldate = System.DateTime.Now;
             //// Get the datestring and file count string
@@ -2558,9 +2558,9 @@ namespace ScanLibrary
             strPath = strOrigName.Substring(0, Math.Max(pos, 1));
             strPath = strPath.ToUpper();
             strDriveLetterCode = Convert.ToString(Strings.Asc(strPath));
-            string strbackuptype = BackupTypeDescription(BackupType);
+            string strTypeDescription = BackupTypeDescription(BackupType);
             strBackupType = "";
-            if (strbackuptype == "BitBackup")
+            if (strTypeDescription == "BitBackup")
             {
                 if (ResultCode == 0) strBackupType = "F";
                 if (ResultCode == 1) strBackupType = "B";
@@ -2569,7 +2569,7 @@ namespace ScanLibrary
             }
             else
             {
-                strBackupType = Strings.Left(strbackuptype, 1);
+                strBackupType = Strings.Left(strTypeDescription, 1);
             }
             switch (PluginType)
             {
@@ -2605,8 +2605,8 @@ namespace ScanLibrary
                     break;
             }
             strSubFolderLinked = "N";
-            if (strFirstLetter != "") strFirstLetter = strFirstLetter + "_";
-            strStoreName = strFirstLetter + strDate + "." + intLen + strFileSize + strFileCount + strDriveLetterCode + strBackupType + strPluginType + strSubFolderLinked + sExt + ".rbx";
+            if (strNamePrefix != "") strNamePrefix = strNamePrefix + "_";
+            strStoreName = strNamePrefix + strDate + "." + strCRC + strFileSize + strFileCount + strDriveLetterCode + strBackupType + strPluginType + strSubFolderLinked + sExt + ".rbx";
             return strStoreName;
 
         }
@@ -2620,53 +2620,53 @@ namespace ScanLibrary
         /// </summary>
         public string StoreNameCreate(string strOrigName, string sExt, long lCount, int BackupType, int ResultCode, string PluginType, int LinkType, long lngSize)
         {
-            string strFirstLetter;
+            string strNamePrefix;
             string strDate;
             string strPath;
             string strFileSize;
             string strFileCount;
             string strDriveLetterCode;
-            string intLen;
+            string strCRC;
             string strBackupType;
             string strPluginType;
             string strSubFolderLinked;
             string strStoreName;
             int intNameLen = intStoreNameChars;
-            intLen = CalculateCRC(strOrigName);
-            if (intLen == "0")
+            strCRC = CalculateCRC(strOrigName);
+            if (strCRC == "0")
             {
-                intLen = "00000000";
+                strCRC = "00000000";
             }
-            else if (intLen == "")
+            else if (strCRC == "")
             {
-                intLen = "00000000";
+                strCRC = "00000000";
             }
             if (intNameLen > 0)
             {
-                strFirstLetter = FileNameOnly(strOrigName);
-                bool bResult = clsgen.ContainsUnicodeCharacter(strFirstLetter);
+                strNamePrefix = FileNameOnly(strOrigName);
+                bool bResult = clsgen.ContainsUnicodeCharacter(strNamePrefix);
                 if (!bResult)
                 {
-                    if (Strings.Len(strFirstLetter) > intNameLen)
+                    if (Strings.Len(strNamePrefix) > intNameLen)
                     {
-                        strFirstLetter = Strings.Left(strFirstLetter, intNameLen);
+                        strNamePrefix = Strings.Left(strNamePrefix, intNameLen);
                     }
-                    strFirstLetter = Strings.Replace(strFirstLetter, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
+                    strNamePrefix = Strings.Replace(strNamePrefix, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
                 }
                 else
                 {
-                    strFirstLetter = clsgen.ReplacedUnicodeFilename(strFirstLetter);
-                    if (Strings.Len(strFirstLetter) > intNameLen)
+                    strNamePrefix = clsgen.ReplacedUnicodeFilename(strNamePrefix);
+                    if (Strings.Len(strNamePrefix) > intNameLen)
                     {
-                        strFirstLetter = Strings.Left(strFirstLetter, intNameLen);
+                        strNamePrefix = Strings.Left(strNamePrefix, intNameLen);
                     }
-                    strFirstLetter = Strings.Replace(strFirstLetter, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
+                    strNamePrefix = Strings.Replace(strNamePrefix, " ", "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Text);
                 }
 
             }
             else
             {
-                strFirstLetter = "";
+                strNamePrefix = "";
             }
             DateTime ldate = System.DateTime.Now;
             //// Get the datestring and file count string
@@ -2680,9 +2680,9 @@ namespace ScanLibrary
             strPath = strOrigName.Substring(0, Math.Max(pos, 1));
             strPath = strPath.ToUpper();
             strDriveLetterCode = Convert.ToString(Strings.Asc(strPath));
-            string strbackuptype = BackupTypeDescription(BackupType);
+            string strTypeDescription = BackupTypeDescription(BackupType);
             strBackupType = "";
-            if (strbackuptype == "BitBackup")
+            if (strTypeDescription == "BitBackup")
             {
                 if (ResultCode == 0) strBackupType = "F";
                 if (ResultCode == 1) strBackupType = "B";
@@ -2691,7 +2691,7 @@ namespace ScanLibrary
             }
             else
             {
-                strBackupType = Strings.Left(strbackuptype, 1);
+                strBackupType = Strings.Left(strTypeDescription, 1);
             }
 
             switch (PluginType)
@@ -2740,8 +2740,8 @@ namespace ScanLibrary
             {
                 strSubFolderLinked = "D";
             }
-            if (strFirstLetter != "") strFirstLetter = strFirstLetter + "_";
-            strStoreName = strFirstLetter + strDate + "." + intLen + strFileSize + strFileCount + strDriveLetterCode + strBackupType + strPluginType + strSubFolderLinked + Strings.Right(sExt, 3) + ".rbx";
+            if (strNamePrefix != "") strNamePrefix = strNamePrefix + "_";
+            strStoreName = strNamePrefix + strDate + "." + strCRC + strFileSize + strFileCount + strDriveLetterCode + strBackupType + strPluginType + strSubFolderLinked + Strings.Right(sExt, 3) + ".rbx";
             return strStoreName;
 
         }
