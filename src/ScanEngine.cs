@@ -2300,7 +2300,7 @@ namespace ScanLibrary
                 mColPluginItems = new Dictionary<string, cPluginItem>();
             }
 
-            cPluginItem PluginItem = new cPluginItem((int)lngSetid, sItem, sBkpType, sDepFolder, sPluginType, sPluginExt, sIncrList, sBackupType, sFilePath, strFile, strWriterId, strFullBackupStamp);
+            cPluginItem PluginItem = new cPluginItem(lngSetid, sItem, sBkpType, sDepFolder, sPluginType, sPluginExt, sIncrList, sBackupType, sFilePath, strFile, strWriterId, strFullBackupStamp);
 
             try
             {
