@@ -1466,12 +1466,11 @@ namespace ScanLibrary
             try
             {
                 string Str = fname;
-                string lpString = Str;
-                for (int i = Strings.Len(lpString); i > 1; i--)
+                for (int i = Strings.Len(fname); i > 1; i--)
                 {
-                    if (Strings.Mid(lpString, i, 1) == ".")
+                    if (Strings.Mid(fname, i, 1) == ".")
                     {
-                        Str = Strings.Left(lpString, i - 1);
+                        Str = Strings.Left(fname, i - 1);
                         break;
                     }
                 }
@@ -1593,7 +1592,6 @@ namespace ScanLibrary
                         {
                             for (intblkCount = 0; intblkCount < arrCompItems.Count; intblkCount++)
                             {
-                                System.Threading.ThreadStart compStart = null;
                                 {
                                     if (bCanceled)
                                     {
@@ -1633,7 +1631,7 @@ namespace ScanLibrary
                                             currItem.CompressionCompleted = false;
                                             // currItem is a fresh local in each pass, so each
                                             // thread captures its own item.
-                                            compThread = new System.Threading.Thread(compStart = () => CompressFiles(currItem));
+                                            compThread = new System.Threading.Thread(() => CompressFiles(currItem));
                                             compThread.IsBackground = true;
                                             compThread.Start();
                                             currThreadCount++;
